@@ -468,9 +468,13 @@ namespace AlienLibrary
                     }
                     catch (Exception e)
                     {
-                        // Only a timeout from the reader forces a disconnect, so the next loop
-                        // goes to the reconnect branch; other errors are ignored and the loop
+                        // Every failed poll is reported; only a timeout from the reader forces a
+                        // disconnect, so the next loop goes to the reconnect branch, and the loop
                         // continues.
+                        if (onGetRFIDTagsFailed != null)
+                        {
+                            onGetRFIDTagsFailed(e);
+                        }
                         if (e.Message.Contains("Timeout waiting for response from the reader"))
                         {
                             mReader.Disconnect();
@@ -555,7 +559,7 @@ namespace AlienLibrary
         /// Turns the ID into space-separated two-character groups; an odd length leaves one
         /// character at the end. Example: "ABCDE" gives "AB CD E".
         /// </summary>
-        private Boolean WriteRFIDTag(String RFID_Tag)
+        public Boolean WriteRFIDTag(String RFID_Tag)
         {
             if (mReader.IsConnected)
             {

@@ -26,9 +26,11 @@ namespace nsAlienRFID2
         private Stream mStream;
         private readonly Object _commandLock = new Object();
 
-        public clsReader(Boolean keepConnection)
+        /// <summary>
+        /// The flag is taken as AlienInterface passes it and not used.
+        /// </summary>
+        public clsReader(Boolean flag)
         {
-            KeepNetworkConnectionAlive = keepConnection;
         }
 
         /// <summary>

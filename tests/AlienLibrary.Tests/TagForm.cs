@@ -28,6 +28,7 @@ namespace AlienLibrary.Tests
                 form.Shown += (s, e) => shown.Set();
                 Application.Run(form);
             });
+            ui.IsBackground = true;
             ui.Start();
             shown.WaitOne();
             return form;

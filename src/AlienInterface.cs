@@ -301,7 +301,9 @@ namespace AlienLibrary
         /// <returns>true: success; false: failed</returns>
         public Boolean Alien_disconnect()
         {
-            if (mReader.IsConnected)
+            // A polling thread still running while the reader is down is ended as well, so it
+            // can't reconnect afterwards.
+            if (mReader.IsConnected || (th != null && th.IsAlive))
             {
                 try
                 {
@@ -321,6 +323,10 @@ namespace AlienLibrary
                             th.Abort();
                         }
                     }
+                    // The disposed reader can't connect again; a new one takes its place for the
+                    // next connect.
+                    mReader = new clsReader(true);
+                    mReader.KeepNetworkConnectionAlive = true;
                     if (null != onClientDisconnectSuccess)
                     {
                         onClientDisconnectSuccess();
@@ -372,9 +378,10 @@ namespace AlienLibrary
             {
                 if (mReader.IsConnected)
                 {
-                    // Resume works only if the thread was suspended by stopTimeListener; in any
-                    // other state the listener reports failure and the interval stays the same.
-                    if (th.ThreadState == ThreadState.Suspended)
+                    // Resume works only if the thread was suspended by stopTimeListener, or is still
+                    // to be suspended at the end of its Sleep; in any other state the listener
+                    // reports failure and the interval stays the same.
+                    if ((th.ThreadState & (ThreadState.Suspended | ThreadState.SuspendRequested)) != 0)
                     {
                         _timeInterval = timeInterval;
                         th.Resume();
@@ -420,7 +427,7 @@ namespace AlienLibrary
                 Thread.Sleep(_timeInterval);
 
                 // A handler that is a method of a Control is used to send tags to the UI thread; a
-                // handler on any other object has no Control target.
+                // handler on any other object has no Control target and is called directly.
                 Control control = onGetRFIDTags != null ? onGetRFIDTags.Target as Control : null;
                 if (mReader.IsConnected)
                 {
@@ -443,11 +450,16 @@ namespace AlienLibrary
                         // are seen.
                         if (tagsList.Count > 0 && onGetRFIDTags != null)
                         {
-                            // When there is no Control target, or no Invoke is needed, the thread
-                            // aborts itself instead of calling the handler.
+                            // A handler on any other object than a Control is called on this
+                            // thread; when the Control needs no Invoke, it has no window, and the
+                            // thread aborts itself instead of calling the handler.
                             if (control != null && control.InvokeRequired)
                             {
                                 control.Invoke(onGetRFIDTags, tagsList);
+                            }
+                            else if (control == null)
+                            {
+                                onGetRFIDTags(tagsList);
                             }
                             else
                             {
@@ -582,10 +594,10 @@ namespace AlienLibrary
                 {
                     if (i * 2 + 1 == RFID_Tag.Trim().Length)
                     {
-                        out_strTagID = out_strTagID + RFID_Tag.Substring(i * 2, 1) + " ";
+                        out_strTagID = out_strTagID + RFID_Tag.Trim().Substring(i * 2, 1) + " ";
                         break;
                     }
-                    out_strTagID = out_strTagID + RFID_Tag.Substring(i * 2, 2) + " ";
+                    out_strTagID = out_strTagID + RFID_Tag.Trim().Substring(i * 2, 2) + " ";
                 }
                 // Removes the trailing space added after the last group.
                 out_strTagID = out_strTagID.Substring(0, out_strTagID.Length - 1);

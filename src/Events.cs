@@ -11,7 +11,8 @@ namespace AlienLibrary
     public delegate void ClientDisconnectFailedEventHandler(Exception e);
     public delegate void ClientDisconnectSuccessEventHandler();
     /// <summary>
-    /// Raised through Control.Invoke on the UI thread, and only with a list that is not empty.
+    /// Raised through Control.Invoke on the UI thread when the handler is a Control's method, else
+    /// on the polling thread; only with a list that is not empty.
     /// </summary>
     public delegate void GetRFIDTagsEventHandler(List<Alien_RFID_Tag> Tags);
     public delegate void GetRFIDTagsFailedEventHandler(Exception e);

@@ -22,6 +22,7 @@ namespace nsAlienRFID2
         private String _ip;
         private int _port;
         private Boolean _isCom = false;
+        private Boolean _disposed = false;
         private TcpClient mClient;
         private Stream mStream;
         private readonly Object _commandLock = new Object();
@@ -70,6 +71,10 @@ namespace nsAlienRFID2
         /// </summary>
         public String Connect()
         {
+            if (_disposed)
+            {
+                throw new ObjectDisposedException("clsReader");
+            }
             Disconnect();
             if (_isCom)
             {
@@ -107,9 +112,13 @@ namespace nsAlienRFID2
             mClient = null;
         }
 
+        /// <summary>
+        /// A disposed reader can't connect again.
+        /// </summary>
         public void Dispose()
         {
             Disconnect();
+            _disposed = true;
         }
 
         public String Login(String user, String password)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -51,6 +52,20 @@ namespace AlienLibrary.Tests
             Assert.Equal(1, tags[0].ReadCount);
             Assert.Equal(2, mForm.Next()[0].ReadCount);
             Assert.True(mForm.OnOwnThread);
+        }
+
+        [Fact]
+        public void TagsReachAHandlerThatIsNoControlsMethod()
+        {
+            BlockingCollection<List<Alien_RFID_Tag>> lists = new BlockingCollection<List<Alien_RFID_Tag>>();
+            mAlien.onGetRFIDTags += lists.Add;
+            mStandIn = new StandInReader(_port, new[] { "1234@0" });
+            mStandIn.Start();
+            Assert.True(mAlien.Alien_connection("127.0.0.1", _port.ToString()));
+            List<Alien_RFID_Tag> tags;
+            Assert.True(lists.TryTake(out tags, 3000));
+            Assert.True(lists.TryTake(out tags, 3000));
+            Assert.Equal(2, tags[0].ReadCount);
         }
 
         [Fact]
@@ -147,12 +162,25 @@ namespace AlienLibrary.Tests
         public void DisconnectAndDisposeEndThePolling()
         {
             int disconnected = 0;
+            ManualResetEvent failed = new ManualResetEvent(false);
             mAlien.onClientDisconnectSuccess += () => disconnected++;
+            mAlien.onGetRFIDTagsFailed += e => failed.Set();
             Connect("1234@0");
             Assert.NotNull(mForm.Next());
             Assert.True(mAlien.Alien_disconnect());
             Assert.Equal(1, disconnected);
             Assert.Null(mForm.Fresh(500));
+
+            Assert.True(mAlien.Alien_connection("127.0.0.1", _port.ToString()));
+            Assert.NotNull(mForm.Next());
+            // Disconnected while the reader is down, the polling does not come back with it.
+            failed.Reset();
+            mStandIn.Stop();
+            Assert.True(failed.WaitOne(3000));
+            Assert.True(mAlien.Alien_disconnect());
+            mStandIn = new StandInReader(_port, new[] { "1234@0" });
+            mStandIn.Start();
+            Assert.Null(mForm.Fresh(1000));
 
             Assert.True(mAlien.Alien_connection("127.0.0.1", _port.ToString()));
             Assert.NotNull(mForm.Next());

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace AlienLibrary.Tests
 {
@@ -30,7 +31,8 @@ namespace AlienLibrary.Tests
             });
             ui.IsBackground = true;
             ui.Start();
-            shown.WaitOne();
+            // Mono's WinForms can fail to open the X display, and the form's thread then ends.
+            Assert.True(shown.WaitOne(10000), "The form was not shown");
             return form;
         }
 

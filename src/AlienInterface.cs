@@ -509,7 +509,7 @@ namespace AlienLibrary
                         {
                             mReader.InitOnNetwork(_IP, int.Parse(_Point));
                         }
-                        String okResult = mReader.Connect();
+                        mReader.Connect();
                         mReader.Login("alien", "password");
                         mReader.TagListFormat = "XML";
                         mReader.AntennaSequence = _antennaSequence;
@@ -530,7 +530,7 @@ namespace AlienLibrary
             // Builds a new serializer for each call; the stream holds the UTF-8 bytes of the
             // rewritten XML.
             XmlSerializer xs = new XmlSerializer(type);
-            System.IO.MemoryStream stream = new System.IO.MemoryStream((Encoding.UTF8.GetBytes(xml)));
+            System.IO.MemoryStream stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(xml));
             return xs.Deserialize(stream);
         }
 
@@ -602,10 +602,9 @@ namespace AlienLibrary
                 // Removes the trailing space added after the last group.
                 out_strTagID = out_strTagID.Substring(0, out_strTagID.Length - 1);
                 
-                String strReturn;
                 try
                 {
-                    strReturn = mReader.ProgramTag(out_strTagID);
+                    mReader.ProgramTag(out_strTagID);
                 }
                 catch (Exception e)
                 {

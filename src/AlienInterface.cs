@@ -33,7 +33,7 @@ namespace AlienLibrary
         private clsReader mReader;
         private ReaderInfo mReaderInfo;
         private String _IP=string.Empty;
-        private String _Point=string.Empty;
+        private String _Port=string.Empty;
         /// <summary>
         /// Polling period in milliseconds, used as the Sleep before every poll; with the default
         /// 1000 the reader is queried about once a second plus the time of the read itself.
@@ -109,7 +109,7 @@ namespace AlienLibrary
                 {
                     //get readerIP and readerPoint from configure file
                     _IP = ConfigurationManager.AppSettings["readerIP"].ToString();
-                    _Point = ConfigurationManager.AppSettings["readerPoint"].ToString();
+                    _Port = ConfigurationManager.AppSettings["readerPoint"].ToString();
                     try
                     {
                         // A missing or non-numeric "timeInterval" setting is ignored, and the
@@ -121,7 +121,7 @@ namespace AlienLibrary
                     // The timeout must be set before InitOnNetwork and Connect so that it applies
                     // to the connect attempt.
                     mReader.ComTimeOutInterval = _timeoutInterval;
-                    mReader.InitOnNetwork(_IP, int.Parse(_Point));
+                    mReader.InitOnNetwork(_IP, int.Parse(_Port));
                     String okResult = mReader.Connect();
                     mReader.Login("alien", "password");
                     mReader.TagListFormat = "XML";
@@ -183,7 +183,7 @@ namespace AlienLibrary
                 {
 
                     _IP = _ip;
-                    _Point =_point;
+                    _Port =_point;
                     try
                     {
                         // Convert.ToInt16 limits this interval to 32767 ms; a larger value throws
@@ -193,7 +193,7 @@ namespace AlienLibrary
                     catch {
                     }
                     mReader.ComTimeOutInterval = _timeoutInterval;
-                    mReader.InitOnNetwork(_IP, int.Parse(_Point));
+                    mReader.InitOnNetwork(_IP, int.Parse(_Port));
                     String okResult = mReader.Connect();
                     mReader.Login("alien", "password");
                     mReader.TagListFormat = "XML";
@@ -507,7 +507,7 @@ namespace AlienLibrary
                         }
                         else
                         {
-                            mReader.InitOnNetwork(_IP, int.Parse(_Point));
+                            mReader.InitOnNetwork(_IP, int.Parse(_Port));
                         }
                         mReader.Connect();
                         mReader.Login("alien", "password");
@@ -580,17 +580,17 @@ namespace AlienLibrary
                 {
                     return false;
                 }
-                int strLen = 0;
+                int groupCount = 0;
                 if (RFID_Tag.Trim().Length % 2 != 0)
                 {
-                    strLen = (RFID_Tag.Trim().Length / 2) + 1;
+                    groupCount = (RFID_Tag.Trim().Length / 2) + 1;
                 }
                 else
                 {
-                    strLen = (RFID_Tag.Trim().Length / 2);
+                    groupCount = (RFID_Tag.Trim().Length / 2);
                 }
                 String out_strTagID = "";
-                for (int i = 0; i < strLen; i++)
+                for (int i = 0; i < groupCount; i++)
                 {
                     if (i * 2 + 1 == RFID_Tag.Trim().Length)
                     {
